@@ -246,9 +246,10 @@ namespace RALNEZO {
                 }
                 else if (method=="detach") {
                     Console.WriteLine("handleTransaction: identified detach");
-                    // Sets the light off and terminates the SDK; afterwards set_device_state
-                    // returns an error until a new attach, because headset itself stays set.
+                    // Sets the light off and terminates the SDK; headset is cleared, so a new
+                    // attach starts the library again.
                     headset.shutdown_lib();
+                    headset = null;
                     replySuccess(transaction);
                 }
                 else {
