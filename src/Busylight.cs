@@ -17,8 +17,7 @@ namespace RALNEZO {
     }
 
     /// <summary>
-    /// Sends each log line as one JSON object shaped like a log4j JSON layout event over TCP. The
-    /// host/port constructor never connects, so writes through it are dropped.
+    /// Sends each log line as one JSON object shaped like a log4j JSON layout event over TCP.
     /// </summary>
     public class JsonLogStreamWriter : System.IO.TextWriter {
 
@@ -37,6 +36,7 @@ namespace RALNEZO {
         public JsonLogStreamWriter(String host, int port) {
             loghost = host;
             logport = port;
+            this.openConnection(Dns.GetHostAddresses(host)[0], port);
         }
 
         override public System.Text.Encoding Encoding {
@@ -106,9 +106,8 @@ namespace RALNEZO {
             if (sender!=null && !String.IsNullOrEmpty(line)) {
                 long ms = this.currentTimeMillis();
                 int threadid = System.Threading.Thread.CurrentThread.ManagedThreadId;
-                // ms 1712 gives epochSecond 1 and nanoOfSecond "712000000"; values under 100 ms
-                // lack leading zeros, e.g. 5 ms is written 5000000.
-                String json = "{ \"timeMillis\" : " + ms + ", \"instant\" : { \"epochSecond\" : " + ms/1000 + ", \"nanoOfSecond\" : " + (ms % 1000) + "000000 }, \"thread\" : \""+threadid+"\", \"level\" : \"INFO\", \"loggerName\" : \"headsets.busylight\",\n"+
+                // ms 1712 gives epochSecond 1 and nanoOfSecond 712000000.
+                String json = "{ \"timeMillis\" : " + ms + ", \"instant\" : { \"epochSecond\" : " + ms/1000 + ", \"nanoOfSecond\" : " + (ms % 1000) * 1000000 + " }, \"thread\" : \""+threadid+"\", \"level\" : \"INFO\", \"loggerName\" : \"headsets.busylight\",\n"+
                               "  \"message\" : \""+this.escapeJsonString(line)+"\",\n" +
                               "  \"endOfBatch\" : false, \"loggerFqcn\" : \"org.apache.logging.log4j.spi.AbstractLogger\",\n" +
                               "  \"source\" : { \"class\" : \"\", \"method\" : \"\", \"file\" : \"\", \"line\" : 0 }\n}\n";
@@ -150,12 +149,10 @@ namespace RALNEZO {
         }
 
         override public void Close() {
+            this.Flush();
             Socket sender = this.socket;
             this.socket = null;
             if (sender!=null) {
-                // Flushes after socket was cleared, so any buffered text is discarded rather than
-                // sent.
-                this.Flush();
                 try {
                     sender.Shutdown(SocketShutdown.Both);
                 } catch (Exception) {}
