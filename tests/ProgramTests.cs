@@ -37,10 +37,10 @@ namespace RALNEZO.Tests {
         }
 
         static String Describe(XElement x) {
-            return x.Attribute("transid").Value + " " + x.Element("method").Value + " " + x.Element("result").Value;
+            return x.Attribute("transid").Value + " " + x.Attribute("userid").Value + " " + x.Element("method").Value + " " + x.Element("result").Value;
         }
 
-        // One request a line on standard input; gives "final transid method result" per reply.
+        // One request a line on standard input; gives "final transid userid method result" per reply.
         static String[] RunStdin(out String[] lights, params String[] requests) {
             Task<String> output, err;
             Process p = Start("", out output, out err);
@@ -52,7 +52,7 @@ namespace RALNEZO.Tests {
                 .Select(m => m.Groups[1].Value + " " + Describe(XElement.Parse(m.Groups[2].Value))).ToArray();
         }
 
-        // The test listens as the telephony client; gives "transid method result" per reply.
+        // The test listens as the telephony client; gives "transid userid method result" per reply.
         static String[] RunSocket(String requests, out String[] lights, TcpListener log = null) {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -76,14 +76,14 @@ namespace RALNEZO.Tests {
         [Fact]
         public void StdinModeRepliesToEachRequestAndDetachIsFinal() {
             String[] lights;
-            Assert.Equal(new[] { "False 1 attach SUCCESS", "False 2 setAway SUCCESS", "True 3 detach SUCCESS" },
+            Assert.Equal(new[] { "False 1 u1 attach SUCCESS", "False 2 u1 setAway SUCCESS", "True 3 u1 detach SUCCESS" },
                 RunStdin(out lights, Request(1, "attach"), Request(2, "setAway"), Request(3, "detach")));
         }
 
         [Fact]
         public void SocketModeAnswersOnTheSocketAndEndsAfterDetach() {
             String[] lights;
-            Assert.Equal(new[] { "1 attach SUCCESS", "2 detach SUCCESS" }, RunSocket(Request(1, "attach") + Request(2, "detach"), out lights));
+            Assert.Equal(new[] { "1 u1 attach SUCCESS", "2 u1 detach SUCCESS" }, RunSocket(Request(1, "attach") + Request(2, "detach"), out lights));
         }
 
         [Fact]
@@ -111,8 +111,8 @@ namespace RALNEZO.Tests {
         [Fact]
         public void DetachEndsTheLightUntilANewAttach() {
             String[] lights;
-            Assert.Equal(new[] { "False 1 monitorHeadset SUCCESS", "True 2 detach SUCCESS", "False 3 setDND ENOSYS: Headset not available",
-                "False 4 attach SUCCESS", "False 5 setDND SUCCESS" },
+            Assert.Equal(new[] { "False 1 u1 monitorHeadset SUCCESS", "True 2 u1 detach SUCCESS", "False 3 u1 setDND ENOSYS: Headset not available",
+                "False 4 u1 attach SUCCESS", "False 5 u1 setDND SUCCESS" },
                 RunStdin(out lights, Request(1, "monitorHeadset"), Request(2, "detach"), Request(3, "setDND"), Request(4, "attach"), Request(5, "setDND")));
             Assert.Equal(new[] { "light 0,70,10", "light 0,0,0", "busylight: terminated", "light 0,70,10", "light 80,0,0" }, lights);
         }
@@ -120,7 +120,7 @@ namespace RALNEZO.Tests {
         [Fact]
         public void UnknownMethodsAreRefusedAndRequestsWithoutTransidUnanswered() {
             String[] lights;
-            Assert.Equal(new[] { "1 attach SUCCESS", "2 getState EINVAL: Unknown command", "4 detach SUCCESS" },
+            Assert.Equal(new[] { "1 u1 attach SUCCESS", "2 u1 getState EINVAL: Unknown command", "4 u1 detach SUCCESS" },
                 RunSocket(Request(1, "attach") + Request(2, "getState") + "<transaction userid=\"u1\"><method>setDND</method></transaction>"
                     + Request(4, "detach"), out lights));
         }
