@@ -132,6 +132,7 @@ namespace RALNEZO
         protected Socket socket = null;
         private String buf = "";
         private Byte[] bytes = null;
+        private System.Text.Decoder decoder = System.Text.Encoding.UTF8.GetDecoder();
         private bool terminate = false;
         
         public TransactionReceiver(ITransactionHandler cb)
@@ -213,7 +214,9 @@ namespace RALNEZO
                 Console.WriteLine("Received {0} bytes", bytesRead);
                 if (bytesRead > 0) {
                     // There  might be more data, so store the data received so far.
-                    buf += System.Text.Encoding.UTF8.GetString(bytes, 0, bytesRead);
+                    // The decoder keeps a character split between two reads until its last bytes come.
+                    char[] chars = new char[decoder.GetCharCount(bytes, 0, bytesRead)];
+                    buf += new String(chars, 0, decoder.GetChars(bytes, 0, bytesRead, chars, 0));
                     int consumed;
                     while ((consumed = extractTransactionRequest(buf))>0) {
                         buf = buf.Substring(consumed);
@@ -268,7 +271,12 @@ namespace RALNEZO
             Socket sender = this.socket;
             this.socket = null;
             if (sender!=null) {
-                sender.Shutdown(SocketShutdown.Both);
+                // Shutdown throws on a connection the peer has reset; the socket is closed anyway.
+                try {
+                    sender.Shutdown(SocketShutdown.Both);
+                }
+                catch (Exception) {
+                }
                 sender.Close();
             }
             return 0;

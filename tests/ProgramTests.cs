@@ -53,7 +53,8 @@ namespace RALNEZO.Tests {
         }
 
         // The test listens as the telephony client; gives "transid userid method result" per reply.
-        static String[] RunSocket(String requests, out String[] lights, TcpListener log = null) {
+        // With reset the client drops the connection with a reset instead of reading the replies.
+        static String[] RunSocket(String requests, out String[] lights, TcpListener log = null, bool reset = false) {
             TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             Task<String> output, err;
@@ -65,7 +66,8 @@ namespace RALNEZO.Tests {
                 client.ReceiveTimeout = 30000;
                 Byte[] bytes = Encoding.UTF8.GetBytes(requests);
                 client.GetStream().Write(bytes, 0, bytes.Length);
-                replies = new StreamReader(client.GetStream()).ReadToEnd();
+                client.Client.LingerState = new LingerOption(reset, 0);
+                replies = reset ? "" : new StreamReader(client.GetStream()).ReadToEnd();
             }
             listener.Stop();
             Assert.True(p.WaitForExit(30000));
@@ -81,9 +83,10 @@ namespace RALNEZO.Tests {
         }
 
         [Fact]
-        public void SocketModeAnswersOnTheSocketAndEndsAfterDetach() {
+        public void SocketModeAnswersOnTheSocketAndEndsAfterDetachOrAReset() {
             String[] lights;
             Assert.Equal(new[] { "1 u1 attach SUCCESS", "2 u1 detach SUCCESS" }, RunSocket(Request(1, "attach") + Request(2, "detach"), out lights));
+            RunSocket(Request(1, "attach"), out lights, null, true);
         }
 
         [Fact]
