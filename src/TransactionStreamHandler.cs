@@ -215,7 +215,7 @@ namespace RALNEZO
                 if (bytesRead > 0) {
                     // There  might be more data, so store the data received so far.
                     // The decoder keeps a character split between two reads until its last bytes come.
-                    char[] chars = new char[decoder.GetCharCount(bytes, 0, bytesRead)];
+                    char[] chars = new char[System.Text.Encoding.UTF8.GetMaxCharCount(bytesRead)];
                     buf += new String(chars, 0, decoder.GetChars(bytes, 0, bytesRead, chars, 0));
                     int consumed;
                     while ((consumed = extractTransactionRequest(buf))>0) {
