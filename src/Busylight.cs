@@ -44,15 +44,13 @@ namespace RALNEZO {
         }
 
         public int openConnection(IPAddress ip, int remotePort) {
-            int rc = -1;
             IPEndPoint remoteEP = new IPEndPoint(ip, remotePort);
             Socket sender = new Socket(ip.AddressFamily, SocketType.Stream, ProtocolType.Tcp);
             // Connect errors are not caught, so a refused port makes the constructor throw.
             sender.Connect(remoteEP);
             Console.WriteLine("openConnection: connected " + remoteEP.ToString());
             socket = sender;
-            rc = 0;
-            return rc;
+            return 0;
         }
 
         private long currentTimeMillis() {
@@ -61,9 +59,7 @@ namespace RALNEZO {
 
         public String escapeJsonString(String s) {
             String rslt = "";
-            char c;
-            foreach (char c2 in s) {
-                c = (char)c2;
+            foreach (char c in s) {
                 if ((c >= '\0' && c < ' ') || c=='"' || c=='\\') {
                     rslt += '\\';
                     if (c=='"' || c=='\\') {
