@@ -240,8 +240,6 @@ namespace RALNEZO {
                     // or setXXX()
                     selectDevice(transaction);
                     headset.set_device_state(idevstate);
-                    if (!String.IsNullOrEmpty(monitorTransId)) {
-                    }
                     replySuccess(transaction);
                 }
                 else if (method=="detach") {
