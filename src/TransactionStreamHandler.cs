@@ -188,8 +188,8 @@ namespace RALNEZO
 
         private static void ReceiveCallback( IAsyncResult ar ) {
             try {
-                TransactionReceiver myObject = (TransactionReceiver)(ar.AsyncState);
-                Socket handler = myObject.socket;
+                TransactionReceiver receiver = (TransactionReceiver)ar.AsyncState;
+                Socket handler = receiver.socket;
 
                 // Read data from the remote device.
                 int bytesRead = 0;
@@ -201,7 +201,7 @@ namespace RALNEZO
                    // leads to shutdown.
                    bytesRead = -1;
                 }
-                myObject.onBytesReceived(bytesRead);
+                receiver.onBytesReceived(bytesRead);
             }
             catch (Exception x) {
                 Console.WriteLine(x.ToString());
