@@ -5,11 +5,11 @@ namespace RALNEZO {
     public class DCBusylight : IHeadset {
 
         // "enums"
-        public const int PAL_AUDDEV_IDLE = 1;
         /// <summary>
         /// Call states are 1 to 6; the presence values below share this same range of numbers, so
         /// the two sets must stay distinct.
         /// </summary>
+        public const int PAL_AUDDEV_IDLE = 1;
         public const int PAL_AUDDEV_RINGING = 2;
         public const int PAL_AUDDEV_DIALING = 3;
         public const int PAL_AUDDEV_INCALL = 4;
@@ -17,12 +17,12 @@ namespace RALNEZO {
         public const int PAL_AUDDEV_HELD = 6;
 
         public const int BUSYLIGHT_OFF = 0;
-        /// <summary>
-        /// BUSYLIGHT_GREEN equals PAL_AUDDEV_IDLE, so green and idle are the same state.
-        /// </summary>
         public const int BUSYLIGHT_ORANGE = 7;
         public const int BUSYLIGHT_RED = 8;
         public const int BUSYLIGHT_BLUE = 9;
+        /// <summary>
+        /// BUSYLIGHT_GREEN equals PAL_AUDDEV_IDLE, so green and idle are the same state.
+        /// </summary>
         public const int BUSYLIGHT_GREEN = 1;
 
         public const int ENOENT = 2;
